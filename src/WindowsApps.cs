@@ -104,8 +104,6 @@ namespace MiraRio
             {
                 manifest.Load(manifestFile);
                 String identity = manifest.GetElementsByTagName("Identity")[0].Attributes["Name"].Value;
-                String displayName = "";
-                String logo = "";
                 XmlNodeList xmlNodeList = manifest.GetElementsByTagName("Applications");
                 if (xmlNodeList.Count > 0)
                 {
@@ -113,8 +111,11 @@ namespace MiraRio
                     // text node throws and ends this package.
                     foreach (XmlElement node in xmlNodeList[0].ChildNodes)
                     {
+                        String displayName = "";
+                        String logo = "";
                         WindowsApp app = new WindowsApp();
                         app.FamilyName = package.Id.FamilyName;
+                        app.InstalledPath = installPath;
                         // Prefixed names are tried first, then the unprefixed form, so older and
                         // newer manifest schemas are both found.
                         XmlNodeList visualElements = node.GetElementsByTagName("uap:VisualElements");
@@ -132,6 +133,8 @@ namespace MiraRio
                             XmlAttribute attribute = visualElements[0].Attributes["DisplayName"];
                             if (attribute != null)
                                 logo = attribute.Value;
+                            if (logo.Contains("ms-resource"))
+                                logo = GetName(installPath, logo, identity);
 
                             // Unresolved ms-resource references are not shown as names; the
                             // package display name, then the executable file name, are used
@@ -155,8 +158,6 @@ namespace MiraRio
                             {
                                 displayName = executableFile;
                             }
-                            // displayName is declared outside the loop, so a later Application
-                            // without its own name keeps the previous one.
                             app.DisplayName = displayName ?? "";
                             attribute = node.Attributes["Id"];
                             if (attribute != null)
