@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
@@ -250,10 +251,13 @@ namespace MiraRio
     [ComImport, Guid("45BA127D-10A8-46EA-8AB7-56EA9078943C")]
     class ApplicationActivationManager : IApplicationActivationManager
     {
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         extern public IntPtr ActivateApplication([In] String appUserModelId, [In] String arguments,
             [In] ActivateOptions options, out UInt32 processId);
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         extern public IntPtr ActivateForFile([In] String appUserModelId, [In] IntPtr itemArray,
             [In] String verb, out UInt32 processId);
+        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
         extern public IntPtr ActivateForProtocol([In] String appUserModelId, [In] IntPtr itemArray, out UInt32 processId);
     }
 }

@@ -103,5 +103,12 @@ namespace MiraRio.Tests
                 + "<Application Id='Tool' Executable='tool.exe'><uap:VisualElements DisplayName='ms-resource:ToolName'/></Application>")));
             Assert.Equal(new[] { "Old Name", "Plain Name", "tool.exe" }, apps.Select(app => app.DisplayName));
         }
+
+        [Fact]
+        public void LaunchesAWellFormedIdAndRefusesAnEmptyOne()
+        {
+            Assert.True(new WindowsApps().LaunchWindowsApp("Test.App_abc123!App", "--new"));
+            Assert.Throws<ArgumentException>(() => new WindowsApps().LaunchWindowsApp("", ""));
+        }
     }
 }
