@@ -180,7 +180,7 @@ namespace MiraRio
         /// </summary>
         string GetName(string installPath, string name, string identity)
         {
-            StringBuilder sb = new StringBuilder();
+            StringBuilder sb = new StringBuilder(1024);
             int result = -1;
             for (int i = 0; i <= 1; i++)
             {
@@ -203,7 +203,7 @@ namespace MiraRio
                 string dir = String.Format(@"@{{{0}? {1}}}", Path.Combine(installPath, "resources.pri"), src);
                 if (_SHLoadIndirectString != null && File.Exists(Path.Combine(installPath, "resources.pri")))
                 {
-                    result = _SHLoadIndirectString(dir, sb, -1, IntPtr.Zero);
+                    result = _SHLoadIndirectString(dir, sb, sb.Capacity, IntPtr.Zero);
                 }
 
                 if (result == 0)
@@ -241,23 +241,26 @@ namespace MiraRio
         /// Method order must match the native vtable; reordering breaks calls through this COM
         /// interface.
         /// </summary>
+        [PreserveSig]
         IntPtr ActivateApplication([In] String appUserModelId, [In] String arguments,
             [In] ActivateOptions options, out UInt32 processId);
+        [PreserveSig]
         IntPtr ActivateForFile([In] String appUserModelId, [In] IntPtr itemArray,
             [In] String verb, out UInt32 processId);
+        [PreserveSig]
         IntPtr ActivateForProtocol([In] String appUserModelId, [In] IntPtr itemArray, out UInt32 processId);
     }
 
     [ComImport, Guid("45BA127D-10A8-46EA-8AB7-56EA9078943C")]
     class ApplicationActivationManager : IApplicationActivationManager
     {
-        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig, MethodCodeType = MethodCodeType.Runtime)]
         extern public IntPtr ActivateApplication([In] String appUserModelId, [In] String arguments,
             [In] ActivateOptions options, out UInt32 processId);
-        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig, MethodCodeType = MethodCodeType.Runtime)]
         extern public IntPtr ActivateForFile([In] String appUserModelId, [In] IntPtr itemArray,
             [In] String verb, out UInt32 processId);
-        [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig, MethodCodeType = MethodCodeType.Runtime)]
         extern public IntPtr ActivateForProtocol([In] String appUserModelId, [In] IntPtr itemArray, out UInt32 processId);
     }
 }

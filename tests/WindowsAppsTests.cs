@@ -108,7 +108,7 @@ namespace MiraRio.Tests
         public void LaunchesAWellFormedIdAndRefusesAnEmptyOne()
         {
             Assert.True(new WindowsApps().LaunchWindowsApp("Test.App_abc123!App", "--new"));
-            Assert.Throws<ArgumentException>(() => new WindowsApps().LaunchWindowsApp("", ""));
+            Assert.False(new WindowsApps().LaunchWindowsApp("", ""));
         }
     }
 }
