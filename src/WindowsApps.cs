@@ -57,10 +57,10 @@ namespace MiraRio
             IntPtr libHandle = LoadLibrary("shlwapi.dll");
             if (libHandle != IntPtr.Zero)
             {
-                IntPtr initPtr = GetProcAddress(libHandle, "SHLoadIndirectString");
-                if (initPtr != IntPtr.Zero)
+                IntPtr procAddress = GetProcAddress(libHandle, "SHLoadIndirectString");
+                if (procAddress != IntPtr.Zero)
                 {
-                    _SHLoadIndirectString = Marshal.GetDelegateForFunctionPointer(initPtr, typeof(SHLoadIndirectString)) as SHLoadIndirectString;
+                    _SHLoadIndirectString = Marshal.GetDelegateForFunctionPointer(procAddress, typeof(SHLoadIndirectString)) as SHLoadIndirectString;
                 }
             }
             if (_SHLoadIndirectString != null)
@@ -113,7 +113,7 @@ namespace MiraRio
                     foreach (XmlElement node in xmlNodeList[0].ChildNodes)
                     {
                         String displayName = "";
-                        String logo = "";
+                        String manifestName = "";
                         WindowsApp app = new WindowsApp();
                         app.FamilyName = package.Id.FamilyName;
                         app.InstalledPath = installPath;
@@ -133,15 +133,15 @@ namespace MiraRio
                         {
                             XmlAttribute attribute = visualElements[0].Attributes["DisplayName"];
                             if (attribute != null)
-                                logo = attribute.Value;
-                            if (logo.Contains("ms-resource"))
-                                logo = GetName(installPath, logo, identity);
+                                manifestName = attribute.Value;
+                            if (manifestName.Contains("ms-resource"))
+                                manifestName = GetName(installPath, manifestName, identity);
 
                             // Unresolved ms-resource references are not shown as names; the
                             // package display name, then the executable file name, are used
                             // instead.
-                            if (logo != null && logo.Contains("ms-resource") == false)
-                                displayName = logo;
+                            if (manifestName != null && manifestName.Contains("ms-resource") == false)
+                                displayName = manifestName;
 
                             attribute = node.Attributes["Executable"];
                             string executableFile = "";
@@ -187,23 +187,23 @@ namespace MiraRio
                 string src = "";
                 // Assumes name contains a colon; without one, split[1] throws.
                 string[] split = name.Split(':');
-                string aname = split[1].TrimStart('/');
+                string resourceName = split[1].TrimStart('/');
                 if (i == 0)
                 {
                     // First attempt keeps name unchanged when it already contains the identity,
                     // otherwise looks under the resources subtree.
-                    src = name.ToLower().Contains(identity.ToLower()) ? name : String.Format("ms-resource://{0}/resources/{1}", identity, aname);
+                    src = name.ToLower().Contains(identity.ToLower()) ? name : String.Format("ms-resource://{0}/resources/{1}", identity, resourceName);
                 }
                 else
                 {
-                    src = String.Format("ms-resource://{0}/{1}", identity, aname);
+                    src = String.Format("ms-resource://{0}/{1}", identity, resourceName);
                 }
                 // Builds the "@{pri path? uri}" indirect string form that SHLoadIndirectString
                 // resolves.
-                string dir = String.Format(@"@{{{0}? {1}}}", Path.Combine(installPath, "resources.pri"), src);
+                string indirectString = String.Format(@"@{{{0}? {1}}}", Path.Combine(installPath, "resources.pri"), src);
                 if (_SHLoadIndirectString != null && File.Exists(Path.Combine(installPath, "resources.pri")))
                 {
-                    result = _SHLoadIndirectString(dir, sb, sb.Capacity, IntPtr.Zero);
+                    result = _SHLoadIndirectString(indirectString, sb, sb.Capacity, IntPtr.Zero);
                 }
 
                 if (result == 0)
