@@ -88,10 +88,9 @@ namespace MiraRio
         {
             if (package == null)
                 return false;
-            string installPath = "";
             // A missing registry value yields the "" default, which the next check treats as "skip
             // this package".
-            installPath = (string) Registry.GetValue(@"HKEY_CURRENT_USER\Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository\Packages\" + package.Id.FullName, "PackageRootFolder", "");
+            string installPath = (string) Registry.GetValue(@"HKEY_CURRENT_USER\Software\Classes\Local Settings\Software\Microsoft\Windows\CurrentVersion\AppModel\Repository\Packages\" + package.Id.FullName, "PackageRootFolder", "");
             if (String.IsNullOrEmpty(installPath))
                 return false;
             string manifestFile = Path.Combine(installPath, "AppxManifest.xml");
